@@ -213,7 +213,7 @@ namespace NetworkCapture
             chassisOrPortLen++;
             // The length field counts the subtype byte plus the identifier bytes, e.g. 6 MAC bytes
             // give length 7; "2" and "4" go first as the TLV type for chassis and port.
-            macAddress = string.Format("{0} {1} {2} {3}", str, chassisOrPortLen, subType, macAddress);
+            macAddress = string.Format("{0} {1} {2} {3}", str, chassisOrPortLen.ToString("x"), subType, macAddress);
 
             return GetBase64String(macAddress);
         }
@@ -222,9 +222,7 @@ namespace NetworkCapture
         {
             try
             {
-                // Every token, including the decimal length and subtype, is parsed as hex; this
-                // matches their decimal value only while they stay below 10, so a length of 10 or
-                // more is read as a different byte.
+                // Every token, the type, length and subtype included, is parsed as hex.
                 string[] tokens = macAddress.Split(' ');
                 byte[] bytes = new byte[tokens.Length];
 

@@ -264,6 +264,7 @@ namespace MyE911.Authorization
 
             // Save new credentials
             CredentialManager.SaveCredentials("BrisaLin");
+            token = CredentialManager.GetUsernameGuid("BrisaLin");
         }
 
         public void UpdateProperties(Dictionary<string, string> newProps)

@@ -31,7 +31,7 @@ namespace MyE911.Services
             public uint Type;
             public IntPtr TargetName;
             public IntPtr Comment;
-            public FILETIME LastWritten;
+            public System.Runtime.InteropServices.ComTypes.FILETIME LastWritten;
             public uint CredentialBlobSize;
             public IntPtr CredentialBlob;
             public uint Persist;

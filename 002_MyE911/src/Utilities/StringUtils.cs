@@ -22,7 +22,7 @@ public static class StringUtils {
         return cs1.ToString().Equals(cs2.ToString());
     }
 
-    public static bool ToBoolean(string value) {
+    public static bool ToBoolean(this string value) {
         // Only "true" (any case) is true; null and any other value give false.
         return String.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
     }
