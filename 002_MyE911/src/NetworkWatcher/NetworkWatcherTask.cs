@@ -93,24 +93,21 @@ namespace MyE911.NetworkWatcher
             lock (networkDevicesLock)
             {
                 savedIpMacDevices = new List<NetworkInterfaceTo>(networkDevices);
+
+                // The baseline is taken on every pass before a dwelling period, whether the
+                // devices or only the BSSID changed. Later changes during dwelling must not move it.
+                if (!IsDwellingSchedulerRunning)
+                {
+                    initialNetworkDevices = savedIpMacDevices.Count == 0 ?
+                        new List<NetworkInterfaceTo>() :
+                        new List<NetworkInterfaceTo>(savedIpMacDevices);
+                }
             }
 
             if (NetworkInterfacesChanged(savedIpMacDevices, currentIpMacDevices))
             {
                 log.Information("Network Interfaces change detected:");
                 log.Debug($"Current Network Interfaces: {currentIpMacDevices} | Saved Network Interfaces: {savedIpMacDevices}");
-
-                lock (networkDevicesLock)
-                {
-                    // The baseline is kept only from the first change of a dwelling period. Later
-                    // changes during dwelling must not move it.
-                    if (!IsDwellingSchedulerRunning)
-                    {
-                        initialNetworkDevices = savedIpMacDevices.Count == 0 ?
-                            new List<NetworkInterfaceTo>() :
-                            new List<NetworkInterfaceTo>(savedIpMacDevices);
-                    }
-                }
 
                 SaveNetworkInterfaces(currentIpMacDevices);
                 return true;
@@ -253,19 +250,18 @@ namespace MyE911.NetworkWatcher
         public bool MonitorBssid()
         {
             Dictionary<MacAddress, string> currentBssid = RsNetworkInterface.GetCurrentBSSID();
+            if (!IsDwellingSchedulerRunning)
+            {
+                // As with devices, the baseline is taken on every pass before a dwelling period.
+                initialBssid = bssid == null ?
+                    new Dictionary<MacAddress, string>() :
+                    new Dictionary<MacAddress, string>(bssid);
+            }
+
             if (BssidChanged(bssid, currentBssid))
             {
                 log.Information("BSSID change detected:");
                 log.Debug("Current BSSID: " + string.Join(", ", currentBssid.Values) + " | Saved BSSID: " + string.Join(", ", bssid.Values));
-
-                if (!IsDwellingSchedulerRunning)
-                {
-                    // As with devices, the baseline is kept only from the first change of a
-                    // dwelling period.
-                    initialBssid = bssid == null ?
-                        new Dictionary<MacAddress, string>() :
-                        new Dictionary<MacAddress, string>(bssid);
-                }
 
                 SaveBssids(currentBssid);
                 return true;
