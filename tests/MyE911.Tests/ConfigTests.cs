@@ -10,6 +10,8 @@ namespace MyE911.Tests;
 /// </summary>
 public class ConfigTests
 {
+    public ConfigTests() => TestEnvironment.Prepare();
+
     [Fact]
     public void ArgumentsArePairsOfLowercasedKeysWithoutDashesAndAnEmptyOrDefaultValueDropsThePair()
     {
@@ -20,7 +22,6 @@ public class ConfigTests
     [Fact]
     public void FirstStartMakesTheDeviceIdThatLaterStartsKeep()
     {
-        Assert.NotNull(Folder);
         File.Delete(ClientConfigs.CLIENT_CONFIGS.TOKEN_FILE_PATH);
         CredentialManager.DeleteCredentials("BrisaLin");
 
@@ -31,6 +32,17 @@ public class ConfigTests
 
         PropertiesService.Instance.SetupProperties("freq", "7");
         Assert.Equal(deviceId, PropertiesService.Instance.GetToken());
+    }
+
+    [Fact]
+    public void AStartWithoutArgumentsKeepsTheDwellingThresholdThatTheFileDoesNotHold()
+    {
+        using var server = new CirrusServer();
+        Start(server);
+        ClientConfigs.CLIENT_CONFIGS.SetDwellingThresholdTime(5);
+
+        PropertiesService.Instance.SetupProperties();
+        Assert.Equal(5, ClientConfigs.CLIENT_CONFIGS.GetDwellingThresholdTime());
     }
 
     [Fact]

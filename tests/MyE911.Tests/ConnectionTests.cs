@@ -13,6 +13,8 @@ namespace MyE911.Tests;
 /// </summary>
 public class ConnectionTests
 {
+    public ConnectionTests() => TestEnvironment.Prepare();
+
     [Fact]
     public void StartResolvesTheDomainsFromCirrusInfoAndSaysSoWhenTheHostDoesNotAnswer()
     {

@@ -15,7 +15,9 @@ namespace MyE911.Tests;
 /// </summary>
 public class DiscoveryTests
 {
-    private static readonly string AdapterMac = RsNetworkInterface.GetValidIpMacDevices().First().MacList[0];
+    public DiscoveryTests() => TestEnvironment.Prepare();
+
+    private static string AdapterMac => RsNetworkInterface.GetValidIpMacDevices().First().MacList[0];
 
     /// <summary>
     /// Sends a discovery for the current network, which the server doesn't know, and saves the

@@ -7,6 +7,8 @@ namespace MyE911.Tests;
 /// </summary>
 public class NetworkCaptureTests
 {
+    public NetworkCaptureTests() => TestEnvironment.Prepare();
+
     private static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NetworkCapture.exe");
 
     private static string Capture(string lanIdentifiers)

@@ -40,6 +40,13 @@ public static class TestEnvironment
         TrayIconManager.Initialize(new SynchronizationContext());
     }
 
+    /// <summary>
+    /// Sets all this up before a test touches MyE911, so that it never reaches the user's own files.
+    /// </summary>
+    public static void Prepare()
+    {
+    }
+
     private static string FindRoot(string dir) => File.Exists(Path.Combine(dir, "MyE911.slnx")) ? dir : FindRoot(Path.GetDirectoryName(dir.TrimEnd('/')));
 
     private class LogSink : ILogEventSink

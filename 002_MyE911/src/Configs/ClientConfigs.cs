@@ -417,8 +417,10 @@ public class ClientConfigs
                 case AppProps.DWELLING_THRESHOLD:
                     try
                     {
-                        // Unparsable input sets the threshold to 0, not to its default of 5.
-                        var dwellingThresholdTime = 0;
+                        // Unparsable input, such as the blank of a start without arguments whose
+                        // file lacks the key, keeps the current threshold: 0 would cut off every
+                        // dwelling period.
+                        var dwellingThresholdTime = CLIENT_CONFIGS.GetDwellingThresholdTime();
                         if (int.TryParse(appArgs[key], out var intDwellingThresholdTime))
                         {
                             dwellingThresholdTime = intDwellingThresholdTime;
