@@ -80,13 +80,12 @@ public class LocationConnection
 
     private AddressResponseTo Send(RequestType requestType, NetMonitorLocationRequestTo request)
     {
-        string apiDomain = ClientConfigs.URL_PATHS.GetCirrusApiDomain();
-        string answer = requestType == RequestType.NETDISCO
-            ? ConnectionUtils.Instance.Send(HttpMethod.Post, apiDomain + ClientConfigs.URL_PATHS.MYE911_SERVICE_DISCOVER_LOCATION_REQUEST_URL,
-                request, RsJwt.Instance.GetJwtAccessToken())
-            : ConnectionUtils.Instance.Send(HttpMethod.Get, apiDomain + string.Format(ClientConfigs.URL_PATHS.MYE911_SERVICE_GET_CURRENT_LOCATION_URL,
-                PropertiesService.Instance.GetToken()), null, RsJwt.Instance.GetJwtAccessToken());
-        return JsonConvert.DeserializeObject<AddressResponseTo>(answer);
+        bool discovery = requestType == RequestType.NETDISCO;
+        string url = ClientConfigs.URL_PATHS.GetCirrusApiDomain() + (discovery
+            ? ClientConfigs.URL_PATHS.MYE911_SERVICE_DISCOVER_LOCATION_REQUEST_URL
+            : string.Format(ClientConfigs.URL_PATHS.MYE911_SERVICE_GET_CURRENT_LOCATION_URL, PropertiesService.Instance.GetToken()));
+        return JsonConvert.DeserializeObject<AddressResponseTo>(ConnectionUtils.Instance.Send(
+            discovery ? HttpMethod.Post : HttpMethod.Get, url, request, RsJwt.Instance.GetJwtAccessToken()));
     }
 
     /// <summary>
