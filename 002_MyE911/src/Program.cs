@@ -19,7 +19,7 @@ public class Program {
     private static Timer timer;
     private static NetworkWatcherTask networkWatcherTask;
 
-    public static readonly ILogger log = Log.ForContext<Program>();
+    public static ILogger log => Log.ForContext<Program>();
 
     private static Mutex mutex;
     private static EventWaitHandle eventWaitHandle;

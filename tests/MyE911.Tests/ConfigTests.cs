@@ -35,14 +35,16 @@ public class ConfigTests
     }
 
     [Fact]
-    public void AStartWithoutArgumentsKeepsTheDwellingThresholdThatTheFileDoesNotHold()
+    public void AStartWithoutArgumentsKeepsTheDwellingTimeAndThresholdThatTheFileDoesNotHold()
     {
         using var server = new CirrusServer();
         Start(server);
+        File.WriteAllLines(ClientConfigs.CLIENT_CONFIGS.TOKEN_FILE_PATH, ["api=" + server.Url]);
+        ClientConfigs.CLIENT_CONFIGS.SetDwellingTime(30);
         ClientConfigs.CLIENT_CONFIGS.SetDwellingThresholdTime(5);
 
         PropertiesService.Instance.SetupProperties();
-        Assert.Equal(5, ClientConfigs.CLIENT_CONFIGS.GetDwellingThresholdTime());
+        Assert.Equal((30, 5), (ClientConfigs.CLIENT_CONFIGS.GetDwellingTime(), ClientConfigs.CLIENT_CONFIGS.GetDwellingThresholdTime()));
     }
 
     [Fact]

@@ -115,6 +115,7 @@ public class DiscoveryTests
         ClearLog();
         NetworkWatcherTask.Instance.HandleNetworkChanges();
         Assert.True(WaitFor(() => Logged("Location request NETDISCO answered: 1 Main St, Springfield")));
+        Assert.True(WaitFor(() => !NetworkWatcherTask.Instance.IsNetworkDiscoveryInProgress()));
         Assert.Equal(notificationsDisabled == "true" ? null : "1 Main St, Springfield", LastBalloon());
     }
 

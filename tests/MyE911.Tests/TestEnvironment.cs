@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -27,6 +28,7 @@ public static class TestEnvironment
     public static readonly string WlanState = Path.Combine(Folder, "wlan.txt");
     public static readonly string LanIdentifiers = Path.Combine(Folder, "lan.txt");
     private static readonly List<string> log = new();
+    private static SynchronizationContext ui;
 
     static TestEnvironment()
     {
@@ -37,7 +39,17 @@ public static class TestEnvironment
         Environment.SetEnvironmentVariable("LAN_IDENTIFIERS_FILE", LanIdentifiers);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "commands") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Log.Logger = new LoggerConfiguration().MinimumLevel.Verbose().WriteTo.Sink(new LogSink()).CreateLogger();
-        TrayIconManager.Initialize(new SynchronizationContext());
+        // The tray runs on a UI thread of its own, as Program.Main runs it. That thread touches no
+        // field of this class, whose initializer would block it until this one ends.
+        var started = new BlockingCollection<SynchronizationContext>();
+        new Thread(() =>
+        {
+            using (new Form()) started.Add(SynchronizationContext.Current);
+            Application.Run();
+        }) { IsBackground = true }.Start();
+        var context = started.Take();
+        context.Send(_ => TrayIconManager.Initialize(context), null);
+        ui = context;
     }
 
     /// <summary>
@@ -106,9 +118,15 @@ public static class TestEnvironment
     }
 
     /// <summary>
-    /// The text of the last balloon the tray showed (Mono shows it as a form), or null.
+    /// The text of the last balloon the tray's UI thread showed (Mono shows it as a form, and one
+    /// raised on another thread is never drawn), or null, once it has shown those posted to it.
     /// </summary>
-    public static string LastBalloon() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "BalloonWindow")?.Text;
+    public static string LastBalloon()
+    {
+        string text = null;
+        ui.Send(_ => text = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "BalloonWindow" && !f.InvokeRequired)?.Text, null);
+        return text;
+    }
 
     public static void CloseBalloons()
     {

@@ -15,7 +15,7 @@ namespace MyE911.Authorization
     /// </summary>
     public class PropertiesService
     {
-        private static readonly ILogger log = Log.ForContext<PropertiesService>(); // Logger instance
+        private static ILogger log => Log.ForContext<PropertiesService>(); // Logger instance
         
         static readonly Lazy<PropertiesService> instance = new(() => { return new(); });
 

@@ -13,7 +13,7 @@ namespace MyE911.Configs;
 
 public class ClientConfigs
 {
-    private static readonly ILogger log = Log.ForContext<ClientConfigs>();
+    private static ILogger log => Log.ForContext<ClientConfigs>();
     private static readonly string CIRRUS_INFO_API_URL = "cirrus.api.url";
     private static readonly string CIRRUS_INFO_MYE911_URL = "cirrus.mye911.ui.url";
 
@@ -400,8 +400,9 @@ public class ClientConfigs
                 case AppProps.DWELLING:
                     try
                     {
-                        // Unparsable input sets the dwelling time to 0, not to its default of 30.
-                        var dwellingTime = 0;
+                        // Unparsable input, such as the blank of a start without arguments whose
+                        // file lacks the key, keeps the current dwelling time.
+                        var dwellingTime = CLIENT_CONFIGS.GetDwellingTime();
                         if (int.TryParse(appArgs[key], out var intDwellingTime))
                         {
                             dwellingTime = intDwellingTime;

@@ -15,7 +15,7 @@ namespace MyE911.Services
     /// </summary>
     public class CredentialManager
     {
-        static readonly ILogger log = Log.ForContext<CredentialManager>();
+        static ILogger log => Log.ForContext<CredentialManager>();
         private const int CRED_TYPE_GENERIC = 0x1;
         private const int CRED_PERSIST_LOCAL_MACHINE = 0x2;
 

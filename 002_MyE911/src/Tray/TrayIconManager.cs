@@ -17,7 +17,7 @@ namespace MyE911.Tray
 {
     public class TrayIconManager
     {
-        private static readonly ILogger log = Log.ForContext<TrayIconManager>();
+        private static ILogger log => Log.ForContext<TrayIconManager>();
         private static String MYE911_TOOLTIP = "MyE911";
         private static readonly System.Drawing.Icon LOGO_IMAGE_REG = LoadIcon();
         private static readonly String LOGO_IMAGE_LOADING = "loading.gif";
@@ -225,8 +225,9 @@ namespace MyE911.Tray
         public static void ShowMessage(String title,
             String message, ToolTipIcon icon = ToolTipIcon.Info)
         {
-            // The balloon is shown for 5000 ms.
-            trayIcon.ShowBalloonTip(5000, title, message, icon);
+            // Posted to the UI thread, as callers may be on worker threads, where a balloon is
+            // never drawn. The balloon is shown for 5000 ms.
+            uiContext.Post(_ => trayIcon.ShowBalloonTip(5000, title, message, icon), null);
         }
 
         public static void OpenRegistrationDialogWithSnoozeCheck()
@@ -401,7 +402,9 @@ namespace MyE911.Tray
 
             warningForm.Controls.Add(cancelBttn);
 
-            yesBttn.Click += (sender, e) => { Application.Exit(); };
+            // Under Mono, Application.Exit ends only the innermost loop, so the dialog closes
+            // first. A tray icon still shown at exit would linger.
+            yesBttn.Click += (sender, e) => { warningForm.Close(); trayIcon.Visible = false; Application.Exit(); };
 
 
             warningForm.FormClosing += (sender, e) => { Program.ResetMonitoring(); };
