@@ -403,7 +403,8 @@ namespace MyE911.Tray
             warningForm.Controls.Add(cancelBttn);
 
             // Under Mono, Application.Exit ends only the innermost loop, so the dialog closes
-            // first. A tray icon still shown at exit would linger.
+            // first. A tray icon still shown at exit lingers on Windows and, under Mono, throws
+            // from its finalizer.
             yesBttn.Click += (sender, e) => { warningForm.Close(); trayIcon.Visible = false; Application.Exit(); };
 
 
