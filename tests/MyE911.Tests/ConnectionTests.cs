@@ -71,10 +71,13 @@ public class ConnectionTests
         Start(server);
         Register(server);
 
-        foreach (ToolStripItem item in TrayIcon().ContextMenuStrip.Items.Cast<ToolStripItem>().Where(item => item.Text is "Open" or "Snooze").ToList())
+        OnUi(() =>
         {
-            TrayIcon().ContextMenuStrip.Items.Remove(item);
-        }
+            foreach (ToolStripItem item in TrayIcon().ContextMenuStrip.Items.Cast<ToolStripItem>().Where(item => item.Text is "Open" or "Snooze").ToList())
+            {
+                TrayIcon().ContextMenuStrip.Items.Remove(item);
+            }
+        });
 
         Assert.True(AuthService.Instance.RefreshJwt());
         Assert.True(WaitFor(() => MenuItems().Contains("Open") && MenuItems().Contains("Snooze")));
@@ -137,7 +140,7 @@ public class ConnectionTests
         Assert.True(WaitFor(() => LastBalloon() == "A new version of MyE911 is available", 15));
 
         File.Delete(OpenedPages);
-        TrayIcon().ContextMenuStrip.Items.Cast<ToolStripItem>().First(item => item.Text == "Download Update").PerformClick();
+        OnUi(() => TrayIcon().ContextMenuStrip.Items.Cast<ToolStripItem>().First(item => item.Text == "Download Update")).PerformClick();
         Assert.Equal([$"open {server.Url}/downloads/MyE911-1.0.0-2.zip"], PagesOpened());
     }
 

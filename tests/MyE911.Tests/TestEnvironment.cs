@@ -40,14 +40,25 @@ public static class TestEnvironment
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "commands") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Log.Logger = new LoggerConfiguration().MinimumLevel.Verbose().WriteTo.Sink(new LogSink()).CreateLogger();
         // The tray runs on a UI thread of its own, as Program.Main runs it. That thread touches no
-        // field of this class, whose initializer would block it until this one ends.
+        // field of this class, whose initializer would block it until this one ends. If it can't
+        // make a form (no display), its error ends this initializer instead of a wait for good.
         var started = new BlockingCollection<SynchronizationContext>();
+        Exception failed = null;
         new Thread(() =>
         {
-            using (new Form()) started.Add(SynchronizationContext.Current);
+            try
+            {
+                using (new Form()) started.Add(SynchronizationContext.Current);
+            }
+            catch (Exception e)
+            {
+                failed = e;
+                started.CompleteAdding();
+                return;
+            }
             Application.Run();
         }) { IsBackground = true }.Start();
-        var context = started.Take();
+        if (!started.TryTake(out var context, Timeout.Infinite)) throw failed;
         context.Send(_ => TrayIconManager.Initialize(context), null);
         ui = context;
     }
@@ -94,7 +105,19 @@ public static class TestEnvironment
     public static NotifyIcon TrayIcon() =>
         (NotifyIcon)typeof(TrayIconManager).GetField("trayIcon", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
-    public static string[] MenuItems() => TrayIcon().ContextMenuStrip.Items.Cast<ToolStripItem>().Select(item => item.Text).ToArray();
+    public static string[] MenuItems() => OnUi(() => TrayIcon().ContextMenuStrip.Items.Cast<ToolStripItem>().Select(item => item.Text).ToArray());
+
+    /// <summary>
+    /// Runs on the tray's UI thread, where the program changes its menu and shows its balloons.
+    /// </summary>
+    public static T OnUi<T>(Func<T> run)
+    {
+        T result = default;
+        ui.Send(_ => result = run(), null);
+        return result;
+    }
+
+    public static void OnUi(Action run) => ui.Send(_ => run(), null);
 
     public static bool Logged(string text)
     {
@@ -121,19 +144,23 @@ public static class TestEnvironment
     /// The text of the last balloon the tray's UI thread showed (Mono shows it as a form, and one
     /// raised on another thread is never drawn), or null, once it has shown those posted to it.
     /// </summary>
-    public static string LastBalloon()
-    {
-        string text = null;
-        ui.Send(_ => text = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "BalloonWindow" && !f.InvokeRequired)?.Text, null);
-        return text;
-    }
+    public static string LastBalloon() =>
+        OnUi(() => Forms().LastOrDefault(f => f.GetType().Name == "BalloonWindow" && !f.InvokeRequired)?.Text);
 
-    public static void CloseBalloons()
+    public static void CloseBalloons() => OnUi(() =>
     {
-        foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "BalloonWindow").ToList()) form.Dispose();
-    }
+        foreach (Form form in Forms().Where(f => f.GetType().Name == "BalloonWindow")) form.Dispose();
+    });
 
-    public static Form OpenForm(string title) => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible);
+    public static Form OpenForm(string title) => Forms().FirstOrDefault(f => f.Text == title && f.Visible);
+
+    /// <summary>
+    /// The open forms, read under the lock that Mono takes when a thread opens or closes one.
+    /// </summary>
+    private static List<Form> Forms()
+    {
+        lock (Application.OpenForms) return Application.OpenForms.Cast<Form>().ToList();
+    }
 
     /// <summary>
     /// Runs a dialog of the tray on a thread of its own, as the tray's threads do.

@@ -1281,8 +1281,11 @@ namespace MyE911.Tray
         /// </summary>
         public static void SetSnoozed(Boolean snoozzed)
         {
-            trayIcon.Icon = snoozzed ? LoadFormIcon(LOGO_IMAGE_SNOOZED) : LoadIcon();
-            trayIcon.Text = snoozzed ? MYE911_TOOLTIP_SNOOZED : MYE911_TOOLTIP;
+            uiContext.Post(_ =>
+            {
+                trayIcon.Icon = snoozzed ? LoadFormIcon(LOGO_IMAGE_SNOOZED) : LoadIcon();
+                trayIcon.Text = snoozzed ? MYE911_TOOLTIP_SNOOZED : MYE911_TOOLTIP;
+            }, null);
             TrayIconManager.snoozed = snoozzed;
         }
 
@@ -1442,13 +1445,14 @@ namespace MyE911.Tray
         /// <summary>
         /// Marks one more request in progress and swaps the tray icon to the loading image only for
         /// the first one. Each call must be matched by one RegularIcon call, or the loading icon
-        /// stays. The list is used only as a counter; its values are never read.
+        /// stays. The list is used only as a counter; its values are never read. Icons are set on
+        /// the UI thread, as the tray icon remakes and draws its bitmap on the thread that sets it.
         /// </summary>
         public static void ProcessingIcon()
         {
             if (processing.Count == 0)
             {
-                trayIcon.Icon = LoadFormIcon(LOGO_IMAGE_LOADING);
+                uiContext.Post(_ => trayIcon.Icon = LoadFormIcon(LOGO_IMAGE_LOADING), null);
             }
 
             processing.Add(true);
@@ -1473,11 +1477,11 @@ namespace MyE911.Tray
             {
                 if (!IsSnoozed())
                 {
-                    trayIcon.Icon = LoadFormIcon("tray.png");
+                    uiContext.Post(_ => trayIcon.Icon = LoadFormIcon("tray.png"), null);
                 }
                 else
                 {
-                    trayIcon.Icon = LoadFormIcon(LOGO_IMAGE_SNOOZED);
+                    uiContext.Post(_ => trayIcon.Icon = LoadFormIcon(LOGO_IMAGE_SNOOZED), null);
                 }
             }
         }
