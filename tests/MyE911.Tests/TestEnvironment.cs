@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -42,23 +41,21 @@ public static class TestEnvironment
         // The tray runs on a UI thread of its own, as Program.Main runs it. That thread touches no
         // field of this class, whose initializer would block it until this one ends. If it can't
         // make a form (no display), its error ends this initializer instead of a wait for good.
-        var started = new BlockingCollection<SynchronizationContext>();
-        Exception failed = null;
+        var started = new TaskCompletionSource<SynchronizationContext>();
         new Thread(() =>
         {
             try
             {
-                using (new Form()) started.Add(SynchronizationContext.Current);
+                using (new Form()) started.SetResult(SynchronizationContext.Current);
             }
             catch (Exception e)
             {
-                failed = e;
-                started.CompleteAdding();
+                started.SetException(e);
                 return;
             }
             Application.Run();
         }) { IsBackground = true }.Start();
-        if (!started.TryTake(out var context, Timeout.Infinite)) throw failed;
+        var context = started.Task.GetAwaiter().GetResult();
         context.Send(_ => TrayIconManager.Initialize(context), null);
         ui = context;
     }
