@@ -220,23 +220,17 @@ namespace NetworkCapture
 
         private static string GetBase64String(string macAddress)
         {
-            try
-            {
-                // Every token, the type, length and subtype included, is parsed as hex.
-                string[] tokens = macAddress.Split(' ');
-                byte[] bytes = new byte[tokens.Length];
+            // Every token, the type, length and subtype included, is parsed as hex. A failure,
+            // such as a length over 255, reaches Main, which prints it as an unknown error.
+            string[] tokens = macAddress.Split(' ');
+            byte[] bytes = new byte[tokens.Length];
 
-                for (int i = 0; i < tokens.Length; i++)
-                {
-                    bytes[i] = Convert.ToByte(tokens[i], 16);
-                }
-
-                return Convert.ToBase64String(bytes);
-            }
-            catch
+            for (int i = 0; i < tokens.Length; i++)
             {
-                return "";
+                bytes[i] = Convert.ToByte(tokens[i], 16);
             }
+
+            return Convert.ToBase64String(bytes);
         }
 
         /// <summary>

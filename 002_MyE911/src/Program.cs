@@ -140,8 +140,8 @@ public class Program {
 
         if (!isNewInstance) {
             
-            // If the first instance has not yet created the event, OpenExisting throws.
-            var eventWait = EventWaitHandle.OpenExisting("MyE911_DuplicateRunning");
+            // Opens the first instance's event, or makes it if that instance has not yet done so.
+            var eventWait = new EventWaitHandle(false, EventResetMode.AutoReset, "MyE911_DuplicateRunning");
             // Inform the previous instance
             eventWait.Set();
 

@@ -48,7 +48,7 @@ public class ConfigTests
     }
 
     [Fact]
-    public void StoredSettingsWinOverArgumentsUnlessOverrideIsTrue()
+    public void StoredSettingsWinOverArgumentsUnlessOverrideIsTrueOrTheFileHoldsNone()
     {
         PropertiesService.Instance.SetupProperties("freq", "7", "override", "true");
         PropertiesService.Instance.SetupProperties("freq", "9");
@@ -58,5 +58,10 @@ public class ConfigTests
         Assert.Equal(9, ClientConfigs.CLIENT_CONFIGS.GetMonitorFrequency());
         Assert.Contains("freq=9", File.ReadAllLines(ClientConfigs.CLIENT_CONFIGS.TOKEN_FILE_PATH));
         Assert.DoesNotContain(File.ReadAllLines(ClientConfigs.CLIENT_CONFIGS.TOKEN_FILE_PATH), line => line.StartsWith("override"));
+
+        File.WriteAllText(ClientConfigs.CLIENT_CONFIGS.TOKEN_FILE_PATH, "");
+        PropertiesService.Instance.SetupProperties("freq", "8");
+        Assert.Equal(8, ClientConfigs.CLIENT_CONFIGS.GetMonitorFrequency());
+        Assert.Contains("freq=8", File.ReadAllLines(ClientConfigs.CLIENT_CONFIGS.TOKEN_FILE_PATH));
     }
 }

@@ -1,9 +1,12 @@
 using System.Net.Http;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using MyE911.Authorization;
 using MyE911.Configs;
+using MyE911.Models;
 using MyE911.Services;
 using MyE911.Tray;
+using MyE911.Utilities;
 using static MyE911.Tests.TestEnvironment;
 
 namespace MyE911.Tests;
@@ -16,16 +19,20 @@ public class ConnectionTests
     public ConnectionTests() => TestEnvironment.Prepare();
 
     [Fact]
-    public void StartResolvesTheDomainsFromCirrusInfoAndSaysSoWhenTheHostDoesNotAnswer()
+    public void StartResolvesTheDomainsFromCirrusInfoLineByLineAndDropsThemWhenTheHostDoesNotAnswer()
     {
         using var server = new CirrusServer();
         Start(server);
         Assert.Equal(server.Url, ClientConfigs.URL_PATHS.GetCirrusApiDomain());
         Assert.Equal(server.Url, ClientConfigs.URL_PATHS.GetCirrusMye911UiDomain());
 
+        ClientConfigs.ResolveUrls(ServeText("# domains\r\ncirrus.api.url=http://api.example/?env=test\r\ncirrus.mye911.ui.url=http://ui.example\r\n"));
+        Assert.Equal(("http://api.example/?env=test", "http://ui.example"), (ClientConfigs.URL_PATHS.GetCirrusApiDomain(), ClientConfigs.URL_PATHS.GetCirrusMye911UiDomain()));
+
         CloseBalloons();
         PropertiesService.Instance.SetupProperties("api", UnusedUrl(), "override", "true");
         Assert.Equal("I wasn't able to connect.", LastBalloon());
+        Assert.Throws<Exception>(() => ClientConfigs.URL_PATHS.GetCirrusApiDomain());
     }
 
     [Fact]
@@ -82,6 +89,10 @@ public class ConnectionTests
         Assert.True(AuthService.Instance.RefreshJwt());
         Assert.True(WaitFor(() => MenuItems().Contains("Open") && MenuItems().Contains("Snooze")));
         string loggedIn = RsJwt.Instance.GetJwtAccessToken();
+
+        PlatformInfoTo platform = DeviceInfoCollector.Instance.GetPlatformInfo();
+        string osName = File.ReadAllLines("/etc/os-release").First(line => line.StartsWith("PRETTY_NAME=")).Substring(12).Trim('"');
+        Assert.Equal((osName, File.ReadAllText("/proc/sys/kernel/osrelease").Trim()), (platform.Os, platform.OsVersion));
 
         Assert.True(WaitFor(RsJwt.Instance.IsAccessTokenExpired, 5));
         ClearLog();
@@ -160,23 +171,31 @@ public class ConnectionTests
     }
 
     [Fact]
-    public void SettingsSavesANewHostResolvesItAndPointsTheApiClientsAtIt()
+    public void SettingsSavesANewHostResolvesItAndPointsTheApiClientsAtItAndClosingTheWindowResumesMonitoring()
     {
         using var first = new CirrusServer();
         using var second = new CirrusServer();
-        Start(first, "logging", "Debug");
+        Start(first, "logging", "none");
 
         Form settings = ShowDialog(TrayIconManager.ShowSettingsDialog, "Settings");
         settings.Invoke(() =>
         {
-            settings.Controls.OfType<TextBox>().First().Text = second.Url;
+            settings.Controls.OfType<TextBox>().First().Text = " " + second.Url + " ";
             Control<Button>(settings, "Save").PerformClick();
         });
         Assert.True(WaitFor(() => OpenForm("Settings") == null));
         Program.StopMonitoring();
 
         Assert.Contains("api=" + second.Url, File.ReadAllLines(ClientConfigs.CLIENT_CONFIGS.TOKEN_FILE_PATH));
+        Assert.Contains("logging=none", File.ReadAllLines(ClientConfigs.CLIENT_CONFIGS.TOKEN_FILE_PATH));
+        Assert.Null(OpenForm("Restart Required"));
         Assert.Equal(second.Url, ClientConfigs.URL_PATHS.GetCirrusApiDomain());
         Register(second);
+
+        settings = ShowDialog(TrayIconManager.ShowSettingsDialog, "Settings");
+        settings.Invoke(settings.Close);
+        Assert.True(WaitFor(() => OpenForm("Settings") == null));
+        Assert.True((bool)typeof(Program).GetField("monitorRunning", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+        Program.StopMonitoring();
     }
 }

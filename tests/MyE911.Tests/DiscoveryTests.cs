@@ -140,6 +140,13 @@ public class DiscoveryTests
         Thread.Sleep(500);
         showStatus.Invoke(null, null);
         Assert.Equal("please wait", LastBalloon());
+
+        // A second discovery cancels the first one's send and is sent itself while the first
+        // still waits for LLDP, which counts as under way until it ends.
+        ClearLog();
+        NetworkWatcherTask.Instance.HandleNetworkChanges();
+        Assert.True(WaitFor(() => Logged("Location request NETDISCO answered"), 2));
+        Assert.True(NetworkWatcherTask.Instance.IsNetworkDiscoveryInProgress());
         Assert.True(WaitFor(() => !NetworkWatcherTask.Instance.IsNetworkDiscoveryInProgress()));
     }
 
@@ -150,6 +157,9 @@ public class DiscoveryTests
         Start(server);
 
         Form dialog = ShowDialog(new LocationConnection().SendCurrentLocationRequest, "Device registration");
+        new Thread(TrayIconManager.OpenRegistrationDialog) { IsBackground = true }.Start();
+        Thread.Sleep(1000);
+        Assert.Single(Forms(), form => form.Text == "Device registration");
         dialog.Invoke(dialog.Close);
         Program.StopMonitoring();
     }

@@ -154,7 +154,7 @@ public static class TestEnvironment
     /// <summary>
     /// The open forms, read under the lock that Mono takes when a thread opens or closes one.
     /// </summary>
-    private static List<Form> Forms()
+    public static List<Form> Forms()
     {
         lock (Application.OpenForms) return Application.OpenForms.Cast<Form>().ToList();
     }
@@ -171,6 +171,28 @@ public static class TestEnvironment
 
     public static T Control<T>(Form form, string text) where T : Control =>
         form.Controls.OfType<T>().First(c => c.Text == text);
+
+    /// <summary>
+    /// Serves the text at every path of an address on this machine, as a host serves its cirrus.info.
+    /// </summary>
+    public static string ServeText(string text)
+    {
+        string url = UnusedUrl();
+        var listener = new HttpListener();
+        listener.Prefixes.Add(url + "/");
+        listener.Start();
+        new Thread(() =>
+        {
+            while (true)
+            {
+                HttpListenerContext context = listener.GetContext();
+                byte[] body = System.Text.Encoding.UTF8.GetBytes(text);
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+        }) { IsBackground = true }.Start();
+        return url;
+    }
 
     public static string[] PagesOpened() => File.Exists(OpenedPages) ? File.ReadAllLines(OpenedPages) : [];
 

@@ -126,7 +126,7 @@ namespace MyE911.Authorization
         }
 
         /// <summary>
-        /// Reads key=value lines; lines with no '=' or more than one are skipped, and a later
+        /// Reads key=value lines, split at the first '='; lines with no '=' are skipped, and a later
         /// duplicate key replaces an earlier one. Example: "api = x\y" is stored as api -&gt; "xy".
         /// </summary>
         private static Dictionary<string, string> ReadPropertiesFile(string filePath)
@@ -136,7 +136,7 @@ namespace MyE911.Authorization
             {
                 foreach (string line in File.ReadAllLines(filePath))
                 {
-                    string[] parts = line.Split(['='], StringSplitOptions.None);
+                    string[] parts = line.Split(['='], 2);
                     if (parts.Length == 2)
                     {
                         // Every backslash is removed from the value, including escapes the file
@@ -202,10 +202,11 @@ namespace MyE911.Authorization
         
         private void UpdateMissingProperties(Dictionary<string, string> properties, Dictionary<string, string> appProps)
         {
-            // An empty file gives nothing to merge, so the arguments are neither applied nor
-            // saved.
+            // An empty file gives nothing to merge, so the arguments are applied and saved as
+            // they are.
             if (properties == null || properties.Count == 0)
             {
+                SetUpAppProps(appProps);
                 return;
             }
             
@@ -281,7 +282,7 @@ namespace MyE911.Authorization
 
         /// <summary>
         /// Overwrites the whole file; the header lines start with '#' and are skipped on read as
-        /// they hold no '='. Write errors are ignored, leaving whatever state the file had.
+        /// they hold no '='. Write errors are logged, leaving whatever state the file had.
         /// </summary>
         private void WritePropsToFile()
         {
@@ -305,8 +306,9 @@ namespace MyE911.Authorization
 
                 nmProperties.Refresh();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                log.Error("Failed to write Brisalin-NM.properties file: " + e.Message);
             }
         }
 

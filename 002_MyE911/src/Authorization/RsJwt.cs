@@ -66,6 +66,8 @@ namespace MyE911.Authorization
                     this.accessTokenExpTime = null;
                     this.jwtAccessToken = null;
                     this.authResultTo = null;
+                    this.refreshTokenId = Guid.Empty;
+                    this.deviceUser = "";
                     return;
                 }
 
@@ -76,9 +78,9 @@ namespace MyE911.Authorization
                     {
                         this.refreshTokenIatTime = refreshTokenInfo["iat"]?.Value<long>();
                         this.refreshTokenExpTime = refreshTokenInfo["exp"]?.Value<long>();
-                        // A refresh token without an id makes Guid.Parse throw; the catch then
-                        // logs, and the fields set before the failure stay set.
-                        this.refreshTokenId = Guid.Parse(refreshTokenInfo["id"]?.Value<string>());
+                        // A refresh token without an id leaves an empty id, which the server refuses
+                        // on refresh, so the client logs in again.
+                        Guid.TryParse(refreshTokenInfo["id"]?.Value<string>(), out this.refreshTokenId);
                     }
 
                     JObject accessTokenInfo = authResultTo.GetClaims() as JObject;
@@ -95,11 +97,10 @@ namespace MyE911.Authorization
                     
                     Dictionary<string, string> additionalProperties = authResultTo.GetAdditionalProperties();
 
-                    // When extra properties are present, the notification flag must be among them,
-                    // or the lookup throws and is caught below.
-                    if (additionalProperties.Count > 0)
+                    // Extra properties without the notification flag leave the setting as it is.
+                    if (additionalProperties.Count > 0 && additionalProperties.TryGetValue("MYE911_DISABLE_INFORMATIONAL_NOTIFICATIONS", out string popupDisabled))
                     {
-                        ClientConfigs.CLIENT_CONFIGS.SetNetDiscoPopupDisabled(Convert.ToBoolean(additionalProperties["MYE911_DISABLE_INFORMATIONAL_NOTIFICATIONS"]));
+                        ClientConfigs.CLIENT_CONFIGS.SetNetDiscoPopupDisabled(Convert.ToBoolean(popupDisabled));
                     }
 
                     // Stored last, so it only holds a response that was fully processed.

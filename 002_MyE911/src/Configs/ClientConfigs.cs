@@ -219,8 +219,8 @@ public class ClientConfigs
         }
 
         /// <summary>
-        /// A null value only logs the error and leaves the previous domain in place, so the resets
-        /// in ResolveUrls do not actually clear a domain that was set earlier.
+        /// A null value clears the domain and logs the error, so the resets in ResolveUrls leave
+        /// nothing of an earlier host; the getters then resolve it again.
         /// </summary>
         public static void SetCirrusApiDomain(string? value)
         {
@@ -230,6 +230,7 @@ public class ClientConfigs
             }
             else
             {
+                CIRRUS_API_DOMAIN = null;
                 log.Error("CIRRUS_API_DOMAIN not configured");
             }
         }
@@ -242,6 +243,7 @@ public class ClientConfigs
             }
             else
             {
+                CIRRUS_MYE911_UI_DOMAIN = null;
                 log.Error("CIRRUS_MYE911_UI_DOMAIN not configured");
             }
         }
@@ -471,9 +473,8 @@ public class ClientConfigs
             if (i + 1 < args.Length && !args[i].StartsWith("--") && args[i + 1] is { } &&
                 !string.IsNullOrWhiteSpace(args[i + 1]) && !"default".Equals(args[i + 1], StringComparison.OrdinalIgnoreCase))
             {
-                // A repeated key makes Dictionary.Add throw ArgumentException, and the exception
-                // is not caught here.
-                argsDictionary.Add(args[i].ToLowerInvariant(), args[i + 1]);
+                // A repeated key takes its last value.
+                argsDictionary[args[i].ToLowerInvariant()] = args[i + 1];
             }
             else
             {
@@ -542,8 +543,8 @@ public class ClientConfigs
     }
 
     /// <summary>
-    /// Blocks on .Result. It throws only on a transport or parse failure; a non-2xx response is
-    /// just logged and keeps the earlier domains.
+    /// Blocks on .Result. It throws when the file can't be fetched; a non-2xx response is logged and,
+    /// as a missing key does, clears both domains.
     /// </summary>
     public static void ResolveUrls(string? host)
     {
@@ -551,13 +552,15 @@ public class ClientConfigs
 
         //retrieve properties info from host/cirrus.info file
         var httpClient = ConnectionUtils.Instance.GetHttpClient();
-        var request = new HttpRequestMessage(HttpMethod.Get, host + "/cirrus.info");
         try
         {
-            HttpResponseMessage response = httpClient.SendAsync(request).Result;
+            using var request = new HttpRequestMessage(HttpMethod.Get, host + "/cirrus.info");
+            using HttpResponseMessage response = httpClient.SendAsync(request).Result;
             if (response.IsSuccessStatusCode == false)
             {
                 log.Error("Received an unsuccessful response status: " + response.StatusCode.ToString());
+                URL_PATHS.SetCirrusMye911UiDomain(null);
+                URL_PATHS.SetCirrusApiDomain(null);
             }
             else
             {
@@ -566,16 +569,17 @@ public class ClientConfigs
 
                 if (response != null && response.IsSuccessStatusCode)
                 {
-                    // Splits on both '\n' and '=', so "a=x\nb=y" becomes [a,x,b,y] and keys sit at
-                    // even indexes. A '=' inside a value, or a '\r', breaks the pairing.
-                    var propStrArr = response.Content.ReadAsStringAsync().Result.Split(new[] { '\n', '=' });
+                    // Each line gives its key and value, split at the first '=', so "a=x\r\nb=y"
+                    // becomes [a,x,b,y] and keys sit at even indexes. A line without '=', such as
+                    // a comment, gives none.
+                    var propStrArr = response.Content.ReadAsStringAsync().Result.Split('\n')
+                        .Select(line => line.Trim().Split(new[] { '=' }, 2)).Where(pair => pair.Length == 2)
+                        .SelectMany(pair => pair).ToArray();
 
                     if (propStrArr != null)
                     {
                         for (int i = 0; i < propStrArr.Length; i += 2)
                         {
-                            // An odd token count makes propStrArr[i + 1] go out of range, which is
-                            // caught below and reported as a connection failure.
                             if (CIRRUS_INFO_API_URL.Equals(propStrArr[i], StringComparison.OrdinalIgnoreCase))
                             {
                                 URL_PATHS.SetCirrusApiDomain(propStrArr[i + 1]);

@@ -29,11 +29,12 @@ namespace MyE911.NetworkWatcher
         private LocationConnection locationConnection = new LocationConnection();
         private Dictionary<int, ManualResetEvent> runningThreads = new Dictionary<int, ManualResetEvent>();
         private object runningThreadsLock = new object();
+        private int lastWorkerId;
         /// <summary>
-        /// Cleared by StopRequestProcessing to cancel the pending send of an in-flight discovery;
-        /// the worker sets it back to true afterwards.
+        /// Raised by StopRequestProcessing to cancel the pending send of an in-flight discovery; a
+        /// worker sends only while it still holds the value it started with.
         /// </summary>
-        private volatile bool sendLocationRequest = true;
+        private volatile int requestGeneration;
         private PropertiesService propertiesService = PropertiesService.Instance;
 
         /// <summary>
@@ -151,12 +152,15 @@ namespace MyE911.NetworkWatcher
             NetMonitorLocationRequestTo result = new NetMonitorLocationRequestTo();
             result.DeviceId = propertiesService.GetToken();
             result.GatewayMac = gateway;
-            foreach (KeyValuePair<MacAddress, string> entry in bssid)
+            lock (bssidLock)
             {
-                var device = RsNetworkInterface.FindDeviceByMac(networkDevicesCopy, entry.Key.AddressString);
-                if (device != null)
+                foreach (KeyValuePair<MacAddress, string> entry in bssid)
                 {
-                    device.Bssid = entry.Value;
+                    var device = RsNetworkInterface.FindDeviceByMac(networkDevicesCopy, entry.Key.AddressString);
+                    if (device != null)
+                    {
+                        device.Bssid = entry.Value;
+                    }
                 }
             }
 
@@ -193,20 +197,33 @@ namespace MyE911.NetworkWatcher
             // Cancels any pending send from an earlier discovery before starting a new worker.
             StopRequestProcessing();
             var threadCompletedEvent = new ManualResetEvent(false);
+            int workerId = Interlocked.Increment(ref lastWorkerId);
+            int generation = requestGeneration;
+
+            lock (runningThreadsLock)
+            {
+                try
+                {
+                    // The entry is keyed by the worker's own number and made before it starts, so
+                    // the worker removes this entry and no other.
+                    runningThreads[workerId] = threadCompletedEvent;
+                }
+                catch (Exception ex)
+                {
+                    log.Error($"runningThreadsLock error: {ex}");
+                }
+            }
 
             ThreadPool.QueueUserWorkItem(state =>
             {
                 try
                 {
                     NetMonitorLocationRequestTo requestParameters = SetRequestParams();
-                    if (sendLocationRequest)
+                    // A later StopRequestProcessing cancels this send, and not the next worker's.
+                    if (generation == requestGeneration)
                     {
                         locationConnection.SendNetDiscoRequest(requestParameters);
                     }
-
-                    // Resets the cancel flag for the next run whether or not this run's request
-                    // was sent.
-                    sendLocationRequest = true;
                 }
                 catch (Exception ex)
                 {
@@ -223,7 +240,8 @@ namespace MyE911.NetworkWatcher
                 {
                     try
                     {
-                        runningThreads.Remove(Thread.CurrentThread.ManagedThreadId);
+                        runningThreads.Remove(workerId);
+                        threadCompletedEvent.Dispose();
                     }
                     catch (Exception e)
                     {
@@ -232,19 +250,6 @@ namespace MyE911.NetworkWatcher
                     }
                 }
             });
-
-            lock (runningThreadsLock)
-            {
-                try
-                {
-                    // The entry is keyed by the id of the calling thread.
-                    runningThreads[Thread.CurrentThread.ManagedThreadId] = threadCompletedEvent;
-                }
-                catch (Exception ex)
-                {
-                    log.Error($"runningThreadsLock error: {ex}");
-                }
-            }
         }
 
         public bool MonitorBssid()
@@ -380,14 +385,16 @@ namespace MyE911.NetworkWatcher
 
                                     HandleNetworkChanges();
                                 }
-
-                                IsDwellingThresholdSchedulerRunning = false;
-                                IsDwellingSchedulerRunning = false;
                             }
                             catch (Exception ex)
                             {
 
                                 log.Error($"Dwelling expired error: {ex}");
+                            }
+                            finally
+                            {
+                                IsDwellingThresholdSchedulerRunning = false;
+                                IsDwellingSchedulerRunning = false;
                             }
                         }
                     }, null, TimeSpan.FromSeconds(ClientConfigs.CLIENT_CONFIGS.GetDwellingTime()), TimeSpan.FromMilliseconds(-1));
@@ -539,7 +546,7 @@ namespace MyE911.NetworkWatcher
         {
             if (IsNetworkDiscoveryInProgress())
             {
-                sendLocationRequest = false;
+                Interlocked.Increment(ref requestGeneration);
                 log.Information("Previous network changes processing interrupted");
             }
             // The tray icon is reset even when nothing was running.

@@ -186,10 +186,7 @@ public class RsNetworkInterface
                 }
             }
         }
-        // The sorted list returned by SortGatewayIps is discarded; the gateways are returned in
-        // the order collected.
-        SortGatewayIps(gateways);
-        return new List<string>(gateways);
+        return new List<string>(SortGatewayIps(gateways));
     }
 
     private static bool IsPhysicalInterface(NetworkInterface networkInterface)

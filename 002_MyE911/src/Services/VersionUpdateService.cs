@@ -118,8 +118,8 @@ namespace MyE911.Services
 
         public void DisplayUpdateAvailable()
         {
-            // The balloon is shown once after 10 seconds; the handler stops the timer on its first
-            // tick.
+            // The balloon is shown once after 10 seconds; the handler stops and disposes the timer
+            // on its first tick.
             var timer = new System.Timers.Timer(10000);
             timer.Elapsed += (sender, e) => DisplayUpdateAvailableProper(sender, e, timer);
             timer.Start();
@@ -129,6 +129,7 @@ namespace MyE911.Services
         {
             TrayIconManager.ShowMessage("Update Available", "A new version of MyE911 is available", ToolTipIcon.Info);
             timer.Stop();
+            timer.Dispose();
         }
 
         public void AddDownloadUpdateButton()

@@ -271,7 +271,7 @@ namespace MyE911.Tray
                         "All Rights Reserved" +
                         "<br>" +
                         "</body></html>";
-            var aboutForm = new Form
+            using var aboutForm = new Form
             {
                 Text = "About",
                 Width = 440,
@@ -340,7 +340,7 @@ namespace MyE911.Tray
                           "<br>" +
                           "</body></html>";
 
-            var formDialog = new Form
+            using var formDialog = new Form
             {
                 Text = "WARNING!!!",
                 Width = 475,
@@ -413,16 +413,16 @@ namespace MyE911.Tray
         }
 
         /// <summary>
-        /// Monitoring is paused while the dialog is open. Save, Cancel and the restart prompt each
-        /// call ResetMonitoring to resume it.
+        /// Monitoring is paused while the dialog is open. Save, Cancel, closing the window and the
+        /// restart prompt each call ResetMonitoring to resume it.
         /// </summary>
         public static void ShowSettingsDialog()
         {
             Program.StopMonitoring();
-            var selectedValue = "";
+            var selectedValue = ClientConfigs.CLIENT_CONFIGS.IsDebugLoggingEnabled();
             var showRestart = false;
 
-            Form settingsForm = new Form
+            using Form settingsForm = new Form
             {
                 Text = "Settings",
                 Width = 400,
@@ -582,7 +582,7 @@ namespace MyE911.Tray
             // Setting SelectedIndex here fires the SelectedIndexChanged handler above, so
             // selectedValue starts as the configured level in the list's capitalisation. If the
             // config is "none" or unknown, the index stays 0, no event fires, and selectedValue
-            // stays empty.
+            // keeps the configured value.
             switch (ClientConfigs.CLIENT_CONFIGS.IsDebugLoggingEnabled().ToLower())
             {
                 case "none":
@@ -649,7 +649,7 @@ namespace MyE911.Tray
                     if (!StringUtils.Equals(newHost, ClientConfigs.URL_PATHS.GetCirrusDefaultUrl()))
                     {
                         log.Information("New API " + newHost);
-                        updatedParams["api"] = newCirrusUrl;
+                        updatedParams["api"] = newHost;
                         Authorization.RsJwt.ClearJwt();
                         // Re-adds Open and Snooze if missing. The call is safe to repeat.
                         SetStandardMenu();
@@ -700,9 +700,8 @@ namespace MyE911.Tray
 
                 try
                 {
-                    // Plain string comparison, so a difference only in letter case counts as a
-                    // change.
-                    if (ClientConfigs.CLIENT_CONFIGS.IsDebugLoggingEnabled() != selectedValue)
+                    // Letter case is ignored, as it is where the level is read.
+                    if (!string.Equals(ClientConfigs.CLIENT_CONFIGS.IsDebugLoggingEnabled(), selectedValue, StringComparison.OrdinalIgnoreCase))
                     {
                         updatedParams["logging"] = (selectedValue);
                     }
@@ -732,7 +731,7 @@ namespace MyE911.Tray
                 // Config is written and network discovery restarted only when something changed.
                 if (updatedParams.Count > 0)
                 {
-                    if(ClientConfigs.CLIENT_CONFIGS.IsDebugLoggingEnabled() != selectedValue)
+                    if(!string.Equals(ClientConfigs.CLIENT_CONFIGS.IsDebugLoggingEnabled(), selectedValue, StringComparison.OrdinalIgnoreCase))
                     {
                         log.Information("Client has updated logging to: " + selectedValue);
                         // The new log level only takes effect after a restart, so the prompt is
@@ -751,6 +750,7 @@ namespace MyE911.Tray
                 settingsForm.Close();
             };
 
+            settingsForm.FormClosing += (sender, e) => { Program.ResetMonitoring(); };
             settingsForm.ShowDialog();
             if (showRestart)
             {
@@ -794,7 +794,7 @@ namespace MyE911.Tray
             {
                 Program.StopMonitoring();
 
-                var form = new Form
+                using var form = new Form
                 {
                     Text = "Device registration",
                     Width = 400,
@@ -805,7 +805,7 @@ namespace MyE911.Tray
                     Icon = LoadFormIcon("tray.png")
                 };
 
-                var registrationForm = form;
+                var registrationForm = TrayIconManager.registrationForm = form;
 
                 var logoPictureBox = new System.Windows.Forms.PictureBox
                 {
@@ -1421,6 +1421,10 @@ namespace MyE911.Tray
                 {
                     AuthService.Instance.RefreshJwt();
                     var exCode = Authorization.AuthConnection.Instance.GetExchangeToken();
+                    if (exCode == null)
+                    {
+                        throw new UnauthorizedServiceException("Refreshing token.");
+                    }
                     OpenPage(Uri.EscapeUriString(ClientConfigs.URL_PATHS.GetCirrusMye911UiDomain() +
                                                  ClientConfigs.URL_PATHS.BuildUrlWithParams(uiPage,
                                                      PropertiesService.Instance.GetToken().ToString(), exCode, VersionUpdateService.GetNewVersionStatus())));

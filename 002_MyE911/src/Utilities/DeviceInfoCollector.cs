@@ -100,10 +100,13 @@ public class DeviceInfoCollector {
     /// </summary>
     private void SetPCVersionAndModelWin() {
         string result = RunCommand("systeminfo");
-        string pattern = @"OS Name:\s*(.*)|System Manufacturer:\s*(.*)|System Model:\s*(.*)";
+        // "OS Version" is matched at a line's start only, so "BIOS Version" is not taken for it.
+        string pattern = @"OS Name:\s*(.*)|System Manufacturer:\s*(.*)|System Model:\s*(.*)|(?m:^OS Version:\s*(.*))";
         foreach (Match match in Regex.Matches(result, pattern)) {
             if (!String.IsNullOrEmpty(match.Groups[1].Value)) {
-                OsVersion = match.Groups[1].Value.Trim();
+                Os = match.Groups[1].Value.Trim();
+            } else if (!String.IsNullOrEmpty(match.Groups[4].Value)) {
+                OsVersion = match.Groups[4].Value.Trim();
             } else if (!String.IsNullOrEmpty(match.Groups[2].Value)) {
                 Model = match.Groups[2].Value.Trim();
             } else {

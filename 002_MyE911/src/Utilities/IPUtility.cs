@@ -53,8 +53,8 @@ public class IPUtility {
 
     public static string FindMacInOutput(string ip, string output) {
         string result = null;
-        // The IP is used as a regex without escaping, so each '.' matches any character.
-        string pattern = ip + @"[\s]*((?:[0-9A-Fa-f]{1,2}[:-]){5}[0-9A-Fa-f]{1,2})";
+        // The IP is matched as it is written, and not as the end of a longer address.
+        string pattern = @"(?<![\w.:])" + Regex.Escape(ip ?? "") + @"[\s]*((?:[0-9A-Fa-f]{1,2}[:-]){5}[0-9A-Fa-f]{1,2})";
         if (String.IsNullOrWhiteSpace(ip)) {
             return result;
         }
