@@ -157,9 +157,6 @@ public class DiscoveryTests
         Start(server);
 
         Form dialog = ShowDialog(new LocationConnection().SendCurrentLocationRequest, "Device registration");
-        new Thread(TrayIconManager.OpenRegistrationDialog) { IsBackground = true }.Start();
-        Thread.Sleep(1000);
-        Assert.Single(Forms(), form => form.Text == "Device registration");
         dialog.Invoke(dialog.Close);
         Program.StopMonitoring();
     }

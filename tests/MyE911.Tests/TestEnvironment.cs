@@ -154,16 +154,19 @@ public static class TestEnvironment
     /// <summary>
     /// The open forms, read under the lock that Mono takes when a thread opens or closes one.
     /// </summary>
-    public static List<Form> Forms()
+    private static List<Form> Forms()
     {
         lock (Application.OpenForms) return Application.OpenForms.Cast<Form>().ToList();
     }
 
     /// <summary>
-    /// Runs a dialog of the tray on a thread of its own, as the tray's threads do.
+    /// Runs a dialog of the tray on a thread of its own, as the tray's threads do. The balloons go
+    /// first: a dialog reactivates the form that was active when it opened, and a balloon painted
+    /// by the UI thread then can draw Mono's one text caret while the dialog's thread frees it.
     /// </summary>
     public static Form ShowDialog(Action show, string title)
     {
+        CloseBalloons();
         new Thread(() => show()) { IsBackground = true }.Start();
         Assert.True(WaitFor(() => OpenForm(title) != null), title + " did not open");
         return OpenForm(title);
