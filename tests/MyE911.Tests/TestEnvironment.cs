@@ -161,8 +161,8 @@ public static class TestEnvironment
 
     /// <summary>
     /// Runs a dialog of the tray on a thread of its own, as the tray's threads do. The balloons go
-    /// first: a dialog reactivates the form that was active when it opened, and a balloon painted
-    /// by the UI thread then can draw Mono's one text caret while the dialog's thread frees it.
+    /// first: Mono redraws its one text caret after any paint, so a balloon the UI thread paints
+    /// while the dialog's thread frees that caret crashes the run.
     /// </summary>
     public static Form ShowDialog(Action show, string title)
     {
