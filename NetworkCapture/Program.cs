@@ -20,7 +20,7 @@ namespace NetworkCapture
         private static uint chassisSubType, portSubType;
         private static IReadOnlyList<byte> infrastructureChassisId;
         private static IReadOnlyList<byte> infrastructurePortId;
-        private static string base64ChassisStr, base64PortStr, subtTypeName, portLog, chassisLog;
+        private static string base64ChassisStr, base64PortStr, subtypeName, portLog, chassisLog;
         private static int elapsedSeconds = 0, lldpTimeout = 0;
         private static System.Timers.Timer timer;
 
@@ -30,10 +30,10 @@ namespace NetworkCapture
             // args[0] must be present and fit in a 16-bit integer, otherwise Main throws before
             // any output is written.
             lldpTimeout = Convert.ToInt16(args[0]);
-            GetLlldpInformation();
+            GetLldpInformation();
         }
 
-        public static void GetLlldpInformation()
+        public static void GetLldpInformation()
         {
             elapsedSeconds = 0;
             timer = new System.Timers.Timer(1000);
@@ -68,7 +68,6 @@ namespace NetworkCapture
                     infrastructurePortId = lanIdentifiers[0].PortId.Value;
                     portSubType = lanIdentifiers[0].PortId.Type;
                     
-                    List<byte> chassisIdVal2 = new List<byte>(chassisIdVal);
                     List<byte> portIdVal = new List<byte>();
 
                     foreach (byte b in infrastructurePortId)
@@ -81,20 +80,20 @@ namespace NetworkCapture
                     // Only subtypes 1 to 7 are encoded; any other leaves the base64 string empty
                     // so the undefined message is printed. Indexing element 0 throws on an empty
                     // identifier, which ends in the unknown error output.
-                    if (!string.IsNullOrEmpty(chassisIdVal2[0].ToString()) && chassisSubType >= 1 && chassisSubType <= 7)
+                    if (!string.IsNullOrEmpty(chassisIdVal[0].ToString()) && chassisSubType >= 1 && chassisSubType <= 7)
                     {
                         // The second argument selects the chassis table (1) or the port table (any
                         // other value), whose numbering differs.
-                        subtTypeName = GetSubtypeName(chassisSubType, 1);
-                        base64ChassisStr = ProcessLldp("2", chassisIdVal2, chassisSubType);
-                        chassisLog = string.Format("{0} Length: {1} Type: {2} Value: {3}", subtTypeName, chassisIdVal2.Count, chassisSubType, cid);
+                        subtypeName = GetSubtypeName(chassisSubType, 1);
+                        base64ChassisStr = ProcessLldp("2", chassisIdVal, chassisSubType);
+                        chassisLog = string.Format("{0} Length: {1} Type: {2} Value: {3}", subtypeName, chassisIdVal.Count, chassisSubType, cid);
                     }
 
                     if (!string.IsNullOrEmpty(portIdVal[0].ToString()) && portSubType >= 1 && portSubType <= 7)
                     {
-                        subtTypeName = GetSubtypeName(portSubType, 2);
+                        subtypeName = GetSubtypeName(portSubType, 2);
                         base64PortStr = ProcessLldp("4", portIdVal, portSubType);
-                        portLog = string.Format("{0} Length: {1} Type: {2} Value: {3}", subtTypeName, portIdVal.Count, portSubType, pid);
+                        portLog = string.Format("{0} Length: {1} Type: {2} Value: {3}", subtypeName, portIdVal.Count, portSubType, pid);
                     }
 
                     // Output is comma separated, so commas are removed from the descriptions and
@@ -191,7 +190,7 @@ namespace NetworkCapture
             }
         }
 
-        private static string ProcessLldp(string str, List<byte> chassisOrPortIdVal, uint subType)
+        private static string ProcessLldp(string tlvType, List<byte> chassisOrPortIdVal, uint subType)
         {
             StringBuilder sb = new StringBuilder();
 
@@ -199,8 +198,7 @@ namespace NetworkCapture
             {
                 // Each byte is written as lower-case hex without padding, e.g. 0x0A becomes "a",
                 // so the later hex parse restores the same byte.
-                int var = Convert.ToInt16(chassisOrPortIdVal[j].ToString());
-                sb.Append(var.ToString("x"));
+                sb.Append(chassisOrPortIdVal[j].ToString("x"));
 
                 if (j < chassisOrPortIdVal.Count - 1)
                 {
@@ -208,21 +206,21 @@ namespace NetworkCapture
                 }
             }
 
-            string macAddress = sb.ToString();
+            string tlv = sb.ToString();
             int chassisOrPortLen = chassisOrPortIdVal.Count;
             chassisOrPortLen++;
             // The length field counts the subtype byte plus the identifier bytes, e.g. 6 MAC bytes
             // give length 7; "2" and "4" go first as the TLV type for chassis and port.
-            macAddress = string.Format("{0} {1} {2} {3}", str, chassisOrPortLen.ToString("x"), subType, macAddress);
+            tlv = string.Format("{0} {1} {2} {3}", tlvType, chassisOrPortLen.ToString("x"), subType, tlv);
 
-            return GetBase64String(macAddress);
+            return GetBase64String(tlv);
         }
 
-        private static string GetBase64String(string macAddress)
+        private static string GetBase64String(string tlv)
         {
             // Every token, the type, length and subtype included, is parsed as hex. A failure,
             // such as a length over 255, reaches Main, which prints it as an unknown error.
-            string[] tokens = macAddress.Split(' ');
+            string[] tokens = tlv.Split(' ');
             byte[] bytes = new byte[tokens.Length];
 
             for (int i = 0; i < tokens.Length; i++)
