@@ -329,22 +329,22 @@ namespace MyE911.Authorization
         private Dictionary<string, string> ConvertStoredProperties(Dictionary<string, string> properties)
         {
             Dictionary<string, string> converted = new();
-            AddPropertys("api", properties, converted);
-            AddPropertys("freq", properties, converted);
-            AddPropertys("lldp", properties, converted);
-            AddPropertys("lldp-timeout", properties, converted);
-            AddPropertys("logging", properties, converted);
-            AddPropertys("none", properties, converted);
-            AddPropertys("dwelling", properties, converted);
-            AddPropertys("dwelling-threshold", properties, converted);
-            AddPropertys("proxy-host", properties, converted);
-            AddPropertys("proxy-port", properties, converted);
-            AddPropertys("proxy-protocol", properties, converted);
+            AddProperty("api", properties, converted);
+            AddProperty("freq", properties, converted);
+            AddProperty("lldp", properties, converted);
+            AddProperty("lldp-timeout", properties, converted);
+            AddProperty("logging", properties, converted);
+            AddProperty("none", properties, converted);
+            AddProperty("dwelling", properties, converted);
+            AddProperty("dwelling-threshold", properties, converted);
+            AddProperty("proxy-host", properties, converted);
+            AddProperty("proxy-port", properties, converted);
+            AddProperty("proxy-protocol", properties, converted);
 
             return converted;
         }
 
-        private void AddPropertys(string key, Dictionary<string, string> source, Dictionary<string, string> destination)
+        private void AddProperty(string key, Dictionary<string, string> source, Dictionary<string, string> destination)
         {
             if (source.TryGetValue(key, out string value))
                 destination[key] = value;

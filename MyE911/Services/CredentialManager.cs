@@ -212,9 +212,9 @@ namespace MyE911.Services
             return Regex.IsMatch(decodedString, pattern);
         }
 
-        public static bool DeleteCredentials(string hsotname)
+        public static bool DeleteCredentials(string hostname)
         {
-            return CredDelete(hsotname, CredentialType.Generic, 0);
+            return CredDelete(hostname, CredentialType.Generic, 0);
         }
     }
 }

@@ -1279,14 +1279,14 @@ namespace MyE911.Tray
         /// Keeps the icon, tooltip and flag in step. Every snooze state change should go through
         /// here.
         /// </summary>
-        public static void SetSnoozed(Boolean snoozzed)
+        public static void SetSnoozed(Boolean snoozed)
         {
             uiContext.Post(_ =>
             {
-                trayIcon.Icon = snoozzed ? LoadFormIcon(LOGO_IMAGE_SNOOZED) : LoadIcon();
-                trayIcon.Text = snoozzed ? MYE911_TOOLTIP_SNOOZED : MYE911_TOOLTIP;
+                trayIcon.Icon = snoozed ? LoadFormIcon(LOGO_IMAGE_SNOOZED) : LoadIcon();
+                trayIcon.Text = snoozed ? MYE911_TOOLTIP_SNOOZED : MYE911_TOOLTIP;
             }, null);
-            TrayIconManager.snoozed = snoozzed;
+            TrayIconManager.snoozed = snoozed;
         }
 
         /// <summary>
