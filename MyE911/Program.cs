@@ -134,9 +134,9 @@ public class Program {
 
         // The mutex name is the assembly name, so all copies of this executable share one instance
         // lock per session namespace.
-        string appGuid = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
+        string assemblyName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
         
-        mutex = new Mutex(true, appGuid, out bool isNewInstance);
+        mutex = new Mutex(true, assemblyName, out bool isNewInstance);
 
         if (!isNewInstance) {
             
@@ -187,7 +187,7 @@ public class Program {
 
         // The lookup ignores case; any value not listed falls back to null, which means no file
         // logging.
-        switch (ClientConfigs.CLIENT_CONFIGS.IsDebugLoggingEnabled().ToLower()) {
+        switch (ClientConfigs.CLIENT_CONFIGS.GetLoggingLevel().ToLower()) {
             case "none":
                 return null;
             case "verbose":

@@ -76,10 +76,10 @@ public class ClientConfigs
         }
 
         /// <summary>
-        /// Despite the name, this returns a level string, and it reads the properties file on every
-        /// call, overwriting any value set through SetDebugLogging.
+        /// Reads the properties file on every call, overwriting any value set through
+        /// SetLoggingLevel.
         /// </summary>
-        public static string IsDebugLoggingEnabled()
+        public static string GetLoggingLevel()
         {
             LOGGING = GetLogLevelFromPropertiesFile();
             return LOGGING;
@@ -95,9 +95,9 @@ public class ClientConfigs
             DEBUG_MODE = debugMode;
         }
 
-        public static void SetDebugLogging(string loggingEnabled)
+        public static void SetLoggingLevel(string loggingLevel)
         {
-            LOGGING = loggingEnabled;
+            LOGGING = loggingLevel;
         }
 
         public static int GetDwellingTime()
@@ -437,12 +437,12 @@ public class ClientConfigs
                     }
                     break;
                 case AppProps.LOGGING:
-                    var loggingEnabled = "None";
+                    var loggingLevel = "None";
                     if (appArgs.TryGetValue(key, out string value) && !string.IsNullOrEmpty(value))
                     {
-                        loggingEnabled = value;
+                        loggingLevel = value;
                     }
-                    CLIENT_CONFIGS.SetDebugLogging(loggingEnabled);
+                    CLIENT_CONFIGS.SetLoggingLevel(loggingLevel);
                     break;
                 case AppProps.OVERRIDE:
                     //skip

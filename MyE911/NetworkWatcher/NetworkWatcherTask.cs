@@ -301,21 +301,21 @@ namespace MyE911.NetworkWatcher
                         $"\r\nIt will take about {ClientConfigs.LLDP_CONFIGS.GetLldpListenerTimeout()} minutes", ToolTipIcon.Info);
                 }
 
-                foreach (LldpNetworkInterface lldpTo in LldpNetIntfcs)
+                foreach (LldpNetworkInterface lldpInterface in LldpNetIntfcs)
                 {
-                    string macAddress = lldpTo.MacAddress;
+                    string macAddress = lldpInterface.MacAddress;
                     // An LLDP result is attached to the copied device whose MAC list contains its
                     // MAC; if no device matches, it is dropped.
                     NetworkInterfaceTo deviceNetworkInterfaceTo = networkDevicesCopy.FirstOrDefault(device => device.MacList.Contains(macAddress));
                     if (deviceNetworkInterfaceTo != null)
                     {
-                        if (lldpTo.ChassisID != null && lldpTo.PortID != null)
+                        if (lldpInterface.ChassisID != null && lldpInterface.PortID != null)
                         {
                             // Only set when both chassis and port IDs were received; a partial
                             // reply leaves LldpSet null.
                             var lldpTos = new HashSet<LldpTo>
             {
-                new LldpTo { ChassisID = lldpTo.ChassisID, PortID = lldpTo.PortID }
+                new LldpTo { ChassisID = lldpInterface.ChassisID, PortID = lldpInterface.PortID }
             };
                             deviceNetworkInterfaceTo.LldpSet = lldpTos;
                         }
@@ -561,11 +561,11 @@ namespace MyE911.NetworkWatcher
             {
                 try
                 {
-                    foreach (var threadId in runningThreads.Keys)
+                    foreach (var workerId in runningThreads.Keys)
                     {
                         // WaitOne(0) only polls; an event that is not yet set means a worker is
                         // still running.
-                        if (!runningThreads[threadId].WaitOne(0))
+                        if (!runningThreads[workerId].WaitOne(0))
                         {
                             result = true;
                             break;

@@ -103,10 +103,10 @@ namespace MyE911.Services
             return result;
         }
 
-        public static bool CredentialExists(string hostName)
+        public static bool CredentialExists(string target)
         {
             // The read credential is only probed for existence and released straight away.
-            if (CredRead(hostName, CredentialType.Generic, 0, out IntPtr credPtr))
+            if (CredRead(target, CredentialType.Generic, 0, out IntPtr credPtr))
             {
                 CredFree(credPtr);
                 return true;
@@ -114,10 +114,10 @@ namespace MyE911.Services
             return false;
         }
 
-        public static Guid GetUsernameGuid(string user)
+        public static Guid GetUsernameGuid(string target)
         {
 
-            if (CredRead(user, CredentialType.Generic, 0, out IntPtr credPtr))
+            if (CredRead(target, CredentialType.Generic, 0, out IntPtr credPtr))
             {
                 // The GUID string must be read out before CredFree, because it points into the
                 // native buffer.
@@ -130,13 +130,13 @@ namespace MyE911.Services
             else
             {
                 // Last Win32 error is captured here because SetLastError is set on CredRead.
-                throw new Exception($"Failed to read credential for target {user}. Error code: {Marshal.GetLastWin32Error()}");
+                throw new Exception($"Failed to read credential for target {target}. Error code: {Marshal.GetLastWin32Error()}");
             }
         }
 
-        public static string GetPassword(string hostname)
+        public static string GetPassword(string target)
         {
-            if (CredRead(hostname, CredentialType.Generic, 0, out IntPtr credPtr))
+            if (CredRead(target, CredentialType.Generic, 0, out IntPtr credPtr))
             {
                 try
                 {
@@ -180,7 +180,7 @@ namespace MyE911.Services
             }
             else
             {
-                throw new Exception($"Failed to read credential for target {hostname}. Error code: {Marshal.GetLastWin32Error()}");
+                throw new Exception($"Failed to read credential for target {target}. Error code: {Marshal.GetLastWin32Error()}");
             }
         }
 
@@ -212,9 +212,9 @@ namespace MyE911.Services
             return Regex.IsMatch(decodedString, pattern);
         }
 
-        public static bool DeleteCredentials(string hostname)
+        public static bool DeleteCredentials(string target)
         {
-            return CredDelete(hostname, CredentialType.Generic, 0);
+            return CredDelete(target, CredentialType.Generic, 0);
         }
     }
 }

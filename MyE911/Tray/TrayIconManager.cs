@@ -419,7 +419,7 @@ namespace MyE911.Tray
         public static void ShowSettingsDialog()
         {
             Program.StopMonitoring();
-            var selectedValue = ClientConfigs.CLIENT_CONFIGS.IsDebugLoggingEnabled();
+            var selectedValue = ClientConfigs.CLIENT_CONFIGS.GetLoggingLevel();
             var showRestart = false;
 
             using Form settingsForm = new Form
@@ -583,7 +583,7 @@ namespace MyE911.Tray
             // selectedValue starts as the configured level in the list's capitalisation. If the
             // config is "none" or unknown, the index stays 0, no event fires, and selectedValue
             // keeps the configured value.
-            switch (ClientConfigs.CLIENT_CONFIGS.IsDebugLoggingEnabled().ToLower())
+            switch (ClientConfigs.CLIENT_CONFIGS.GetLoggingLevel().ToLower())
             {
                 case "none":
                     loggingLevelComboBox.SelectedIndex = 0;
@@ -701,7 +701,7 @@ namespace MyE911.Tray
                 try
                 {
                     // Letter case is ignored, as it is where the level is read.
-                    if (!string.Equals(ClientConfigs.CLIENT_CONFIGS.IsDebugLoggingEnabled(), selectedValue, StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(ClientConfigs.CLIENT_CONFIGS.GetLoggingLevel(), selectedValue, StringComparison.OrdinalIgnoreCase))
                     {
                         updatedParams["logging"] = (selectedValue);
                     }
@@ -731,7 +731,7 @@ namespace MyE911.Tray
                 // Config is written and network discovery restarted only when something changed.
                 if (updatedParams.Count > 0)
                 {
-                    if(!string.Equals(ClientConfigs.CLIENT_CONFIGS.IsDebugLoggingEnabled(), selectedValue, StringComparison.OrdinalIgnoreCase))
+                    if(!string.Equals(ClientConfigs.CLIENT_CONFIGS.GetLoggingLevel(), selectedValue, StringComparison.OrdinalIgnoreCase))
                     {
                         log.Information("Client has updated logging to: " + selectedValue);
                         // The new log level only takes effect after a restart, so the prompt is
