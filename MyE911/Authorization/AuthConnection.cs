@@ -56,6 +56,6 @@ public class AuthConnection
     {
         log.Information("Sending exchange token request");
         return connectionUtils.GetTokenControllerApi().ExchangeTokenUsingGETAsync(
-            rsJwt.GetJwtAccessToken() != null ? rsJwt.GetJwtAccessToken() : "");
+            rsJwt.GetJwtAccessToken() ?? "");
     }
 }

@@ -186,7 +186,7 @@ public class RsNetworkInterface
                 }
             }
         }
-        return new List<string>(SortGatewayIps(gateways));
+        return SortGatewayIps(gateways);
     }
 
     private static bool IsPhysicalInterface(NetworkInterface networkInterface)
@@ -254,7 +254,7 @@ public class RsNetworkInterface
                         // Only the first MAC of each device is compared, and the comparison is
                         // case-sensitive. An LLDP interface matched by several devices is added
                         // once per match.
-                        if (item.MacList[0]?.ToString().Equals(macAddress) ?? false)
+                        if (item.MacList[0]?.Equals(macAddress) ?? false)
                         {
                             validInterfaces.Add(mac);
                         }
@@ -278,7 +278,6 @@ public class RsNetworkInterface
         string macRegexExpression = @"([0-9A-Fa-f]{2}[:-]){5}([0-9A-Fa-f]{2})";
 
         string currentBSSIDOutput = CommandUtilities.CaptureCommandOutput("netsh", "wlan", "show", "interfaces");
-        string currentWifiAdapterMacOutput = currentBSSIDOutput;
 
         log.Debug("BSSID command output:\n" + currentBSSIDOutput);
 
@@ -289,7 +288,7 @@ public class RsNetworkInterface
         var bssid = regex.Match(currentBSSIDOutput);
 
         Regex regexAdapter = new Regex(@"Physical address" + @"[\s]*:[\s]*(" + macRegexExpression + ")");
-        var physicalAddress = regexAdapter.Match(currentWifiAdapterMacOutput);
+        var physicalAddress = regexAdapter.Match(currentBSSIDOutput);
 
         if (bssid.Success && physicalAddress.Success)
         {

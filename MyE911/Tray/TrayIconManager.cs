@@ -258,12 +258,9 @@ namespace MyE911.Tray
             var buildNumber = splitAssemblyVersion[1].Split('+')[0];
             currentVersion = splitAssemblyVersion[0];
 
-
-            String buildNumberString = buildNumber;
-            
             var about = "<html><body style=\"font-family: serif\">" +
                         "<b>Version number:</b> " + currentVersion + "<br>" +
-                        "<b>Build number:</b> " + buildNumberString + "<br>" +
+                        "<b>Build number:</b> " + buildNumber + "<br>" +
                         "<b>Device User:</b> " + userName +
                         "<br>" +
                         "<br>" +
@@ -340,7 +337,7 @@ namespace MyE911.Tray
                           "<br>" +
                           "</body></html>";
 
-            using var formDialog = new Form
+            using var warningForm = new Form
             {
                 Text = "WARNING!!!",
                 Width = 475,
@@ -351,7 +348,6 @@ namespace MyE911.Tray
                 Icon = LoadFormIcon("tray.png")
             };
 
-            Form warningForm = formDialog;
             var formBackColorHtml = ColorTranslator.ToHtml(warningForm.BackColor);
 
             var logoPictureBox = new System.Windows.Forms.PictureBox
@@ -361,8 +357,7 @@ namespace MyE911.Tray
                 SizeMode = PictureBoxSizeMode.AutoSize
             };
 
-            PictureBox logoPicture = logoPictureBox;
-            warningForm.Controls.Add(logoPicture);
+            warningForm.Controls.Add(logoPictureBox);
 
             var warningTextView = new System.Windows.Forms.WebBrowser
             {
@@ -373,14 +368,13 @@ namespace MyE911.Tray
                     $"</head>" +
                     $"<body>{warning}</body>" +
                     $"</html>",
-                Location = new System.Drawing.Point(logoPicture.Right + 10, 10),
+                Location = new System.Drawing.Point(logoPictureBox.Right + 10, 10),
                 Width = 450,
                 Height = 220
 
             };
 
-            WebBrowser closeAppWarning = warningTextView;
-            warningForm.Controls.Add(closeAppWarning);
+            warningForm.Controls.Add(warningTextView);
 
             Button yesBttn = new Button
             {
@@ -670,7 +664,7 @@ namespace MyE911.Tray
                         bool enabled = lldpEnabledCheckBox.Checked;
                         if (lldpTimeout != ClientConfigs.LLDP_CONFIGS.GetLldpListenerTimeout())
                         {
-                            updatedParams["lldp-timeout"] = (lldpTimeoutTextField.Text);
+                            updatedParams["lldp-timeout"] = lldpTimeoutTextField.Text;
                         }
                         if (ClientConfigs.LLDP_CONFIGS.IsLldpEnabled() != enabled)
                         {
@@ -684,7 +678,7 @@ namespace MyE911.Tray
                         bool enabled = lldpEnabledCheckBox.Checked;
                         if (lldpTimeout != ClientConfigs.LLDP_CONFIGS.GetLldpListenerTimeout())
                         {
-                            updatedParams["lldp-timeout"] = (lldpTimeout.ToString());
+                            updatedParams["lldp-timeout"] = lldpTimeout.ToString();
                         }
                         if (ClientConfigs.LLDP_CONFIGS.IsLldpEnabled() != enabled)
                         {
@@ -703,7 +697,7 @@ namespace MyE911.Tray
                     // Letter case is ignored, as it is where the level is read.
                     if (!string.Equals(ClientConfigs.CLIENT_CONFIGS.GetLoggingLevel(), selectedValue, StringComparison.OrdinalIgnoreCase))
                     {
-                        updatedParams["logging"] = (selectedValue);
+                        updatedParams["logging"] = selectedValue;
                     }
                 }
                 catch (Exception)
@@ -718,7 +712,7 @@ namespace MyE911.Tray
                     var newMonitorFrequency = Convert.ToInt16(monitorFrequency);
                     if (newMonitorFrequency != ClientConfigs.CLIENT_CONFIGS.GetMonitorFrequency())
                     {
-                        updatedParams["freq"] = (monitorFrequency);
+                        updatedParams["freq"] = monitorFrequency;
                     }
                 }
                 catch (Exception)

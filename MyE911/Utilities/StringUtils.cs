@@ -19,7 +19,7 @@ public static class StringUtils {
             return false;
         }
 
-        return cs1.ToString().Equals(cs2.ToString());
+        return cs1.Equals(cs2);
     }
 
     public static bool ToBoolean(this string value) {
