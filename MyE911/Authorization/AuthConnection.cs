@@ -39,8 +39,8 @@ public class AuthConnection
     public AuthResultTo Login(DeviceLoginTo deviceLoginTo)
     {
         log.Information("Sending login request");
-        // Returns the method's result directly as AuthResultTo; the name suggests async, but its
-        // declared type is not shown here.
+        // Returns the method's result directly as AuthResultTo; despite its name, the call is
+        // synchronous.
         return connectionUtils.GetLoginControllerApi()
             .DeviceLoginUsingPOSTAsync(deviceLoginTo);
     }

@@ -54,7 +54,7 @@ namespace MyE911.NetworkWatcher
         private Dictionary<MacAddress, string> initialBssid = new Dictionary<MacAddress, string>();
         /// <summary>
         /// Counts dwelling periods cut off by the threshold timer. The unstable-connection popup
-        /// appears from the second one on, and nothing shown here resets it.
+        /// appears from the second one on, and nothing resets it.
         /// </summary>
         private int connectivityIssue;
 
