@@ -397,7 +397,7 @@ namespace MyE911.NetworkWatcher
                                 IsDwellingSchedulerRunning = false;
                             }
                         }
-                    }, null, TimeSpan.FromSeconds(ClientConfigs.CLIENT_CONFIGS.GetDwellingTime()), TimeSpan.FromMilliseconds(-1));
+                    }, null, TimeSpan.FromSeconds(ClientConfigs.CLIENT_CONFIGS.GetDwellingTime()), Timeout.InfiniteTimeSpan);
 
                     IsDwellingSchedulerRunning = true;
                 }
@@ -452,7 +452,7 @@ namespace MyE911.NetworkWatcher
                                 log.Error($"Dwelling Threshold expired error: {ex}");
                             }
                         }
-                    }, null, TimeSpan.FromMinutes(ClientConfigs.CLIENT_CONFIGS.GetDwellingThresholdTime()), TimeSpan.FromMilliseconds(-1));
+                    }, null, TimeSpan.FromMinutes(ClientConfigs.CLIENT_CONFIGS.GetDwellingThresholdTime()), Timeout.InfiniteTimeSpan);
 
                     IsDwellingThresholdSchedulerRunning = true;
                 }
@@ -528,14 +528,14 @@ namespace MyE911.NetworkWatcher
                     log.Debug("Canceling Dwelling Scheduler");
                     // The timer is stopped before disposal so no callback is queued afterwards. A
                     // callback already running still finishes under dwellingLock.
-                    dwellingScheduler.Change(-1, -1);
+                    dwellingScheduler.Change(Timeout.Infinite, Timeout.Infinite);
                     dwellingScheduler.Dispose();
                     IsDwellingSchedulerRunning = false;
                 }
                 if (IsDwellingThresholdSchedulerRunning)
                 {
                     log.Debug("Canceling Dwelling Threshold Scheduler");
-                    dwellingThresholdScheduler.Change(-1, -1);
+                    dwellingThresholdScheduler.Change(Timeout.Infinite, Timeout.Infinite);
                     dwellingThresholdScheduler.Dispose();
                     IsDwellingThresholdSchedulerRunning = false;
                 }
